@@ -34,7 +34,8 @@ namespace KensakuKun
         /// </summary>
         ZHNoCheck,
         ULNoCheck,
-        Strict
+        Strict,
+        Flexible
     }
     public enum ColorFilterType
     {

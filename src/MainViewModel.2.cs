@@ -196,7 +196,7 @@ namespace KensakuKun
         private bool _sheetExcludeExact = false;
         public bool SheetExcludeExact { get => _sheetExcludeExact; set { _sheetExcludeExact = value; OnPropertyChanged(nameof(SheetExcludeExact)); } }
 
-        private string _pathSearchString = Config.ConfigLoader.Current.ReplaceSource;
+        private string _pathSearchString = ConfigLoader.Current.ReplaceSource;
         public string PathSearchString 
         { 
             get => _pathSearchString; 
@@ -212,7 +212,7 @@ namespace KensakuKun
             } 
         }
         
-        private string _pathReplaceString = Config.ConfigLoader.Current.ReplaceDist;
+        private string _pathReplaceString = ConfigLoader.Current.ReplaceDist;
         public string PathReplaceString 
         { 
             get => _pathReplaceString; 
@@ -259,7 +259,7 @@ namespace KensakuKun
         public ICommand AddFavoriteCommand => new RelayCommand(
             _ => {
                 var path = this.SearchPath?.Trim() ?? "";
-                if (Config.ConfigLoader.TryAddFavorite(path, out var validationError))
+                if (ConfigLoader.TryAddFavorite(path, out var validationError))
                 {
                     SyncFavoritesFromConfig();
                     OnLogAdded?.Invoke("[INFO] お気に入り検索対象に登録しました: " + path, null, null);
@@ -405,9 +405,9 @@ namespace KensakuKun
         public void SyncFavoritesFromConfig()
         {
             FavoritePaths.Clear();
-            if (Config.ConfigLoader.System.TargetDirOrFileSelector != null)
+            if (ConfigLoader.System.TargetDirOrFileSelector != null)
             {
-                foreach (var path in Config.ConfigLoader.System.TargetDirOrFileSelector)
+                foreach (var path in ConfigLoader.System.TargetDirOrFileSelector)
                     FavoritePaths.Add(path);
             }
         }
@@ -437,7 +437,7 @@ namespace KensakuKun
             _memoryUpdateTimer.Start();
 
             // ★ 追加: ExcelOpener からのイベントを購読して履歴件数を通知
-            Util.ExcelOpener.OnHistoryChanged += () => LaunchedCount = Util.ExcelOpener.LaunchedItemsMap.Count;
+            ExcelOpener.OnHistoryChanged += () => LaunchedCount = ExcelOpener.LaunchedItemsMap.Count;
 
             // ★ 追加: config_default.ini の FavoritePath を反映
             SyncFavoritesFromConfig();
@@ -445,14 +445,14 @@ namespace KensakuKun
             FavoritePaths.CollectionChanged += (s, e) => OnPropertyChanged(nameof(HasFavorites));
 
             // ★ ライセンス警告のログ出力
-            if (Config.ConfigLoader.LicenseWarnings.Count > 0)
+            if (ConfigLoader.LicenseWarnings.Count > 0)
             {
                 // Deferred to Loaded priority so the window exists and OnLogAdded has subscribers
                 // before the warnings are sent; raised in the constructor, they would have no
                 // listeners.
                 System.Windows.Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
                 {
-                    foreach (var warning in Config.ConfigLoader.LicenseWarnings)
+                    foreach (var warning in ConfigLoader.LicenseWarnings)
                         OnLogAdded?.Invoke(warning, Brushes.Orange, null);
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             }
@@ -467,7 +467,7 @@ namespace KensakuKun
             // 生データからではなく、現在表示されている（または保持している）全マスターリストに対して置換を適用
             var source = PathSearchString ?? "";
             var dist = PathReplaceString ?? "";
-            InspectionCenter.Util.Util.ApplyPathReplacement(SafeMasterResults, source, dist);
+            Util.ApplyPathReplacement(SafeMasterResults, source, dist);
         }
 
         /// <summary>
@@ -819,12 +819,12 @@ namespace KensakuKun
                             swOverlay.Stop();
                             if (isSearchSuccessfullyCompleted)
                             {
-                                ExcelParser.Log($"[INFO] 検索が完了しました（{InspectionCenter.Util.Util.FormatTime(swOverlay.Elapsed)}）", Brushes.Blue);
+                                ExcelParser.Log($"[INFO] 検索が完了しました（{Util.FormatTime(swOverlay.Elapsed)}）", Brushes.Blue);
                                 UpdateFinalProcessingTime(swOverlay.Elapsed);
                                 // Keeps sampling memory after the search and updates the status
                                 // line with each new value. The lambda makes the sampling stop
                                 // when a new search or preload starts.
-                                InspectionCenter.Util.Util.MonitorMemoryAsync(TimeSpan.FromSeconds(5), 5, () => IsSearching || IsPreloading, (newMem) => {
+                                Util.MonitorMemoryAsync(TimeSpan.FromSeconds(5), 5, () => IsSearching || IsPreloading, (newMem) => {
                                     _lastMem = newMem;
                                     UpdateFinalProcessingTime(_lastSearchTime);
                                 });
@@ -999,7 +999,7 @@ namespace KensakuKun
 
                 Option3 = CharAttribute
             };
-            FileLogger.Log($"[Search] Request Path={SearchPath}, Parallel={Config.ConfigLoader.System.MaxDegreeOfParallelism}, MemLimit={Config.ConfigLoader.System.MaxMemorySizeMb}MB");
+            FileLogger.Log($"[Search] Request Path={SearchPath}, Parallel={ConfigLoader.System.MaxDegreeOfParallelism}, MemLimit={ConfigLoader.System.MaxMemorySizeMb}MB");
             FileLogger.LogMemory("Before ScanAllFilesOrdered");
             
             // ★★★ 検索処理開始 ★★★
@@ -1013,7 +1013,7 @@ namespace KensakuKun
             TotalTargetBookCount = fileCount;
             
             FileLogger.LogMemory("After ScanAllFilesOrdered");
-            FileLogger.Log($"[Search] ScanAllFilesOrdered Completed in {InspectionCenter.Util.Util.FormatTime(ScanTime)}. Targets: {fileCount} books.");
+            FileLogger.Log($"[Search] ScanAllFilesOrdered Completed in {Util.FormatTime(ScanTime)}. Targets: {fileCount} books.");
 
             // ★★★ UI スレッドで反映 ★★★
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
@@ -1038,7 +1038,7 @@ namespace KensakuKun
                 _lastFileCount = fileCount;
                 _lastCellCount = cellCount;
                 _lastMem = memMb;
-                BaseStatusText = $"検索完了 - 対象: {_lastFileCount:N0} ブック, {_lastCellCount:N0} セル (処理: {InspectionCenter.Util.Util.FormatTime(searchStopwatch.Elapsed)} / メモリ: {_lastMem:N0} MB)"; 
+                BaseStatusText = $"検索完了 - 対象: {_lastFileCount:N0} ブック, {_lastCellCount:N0} セル (処理: {Util.FormatTime(searchStopwatch.Elapsed)} / メモリ: {_lastMem:N0} MB)"; 
 
                 // ★ 検索結果を反映した結果表示集合（結果要求パネル用）を初期化
                 Filter.DisplayFilterMode = "AllCells";
@@ -1055,14 +1055,14 @@ namespace KensakuKun
                 StyleLoadingTask = ExcelStyleLoader.LoadStylesAsync(SafeMasterResults.ToList(), req, ct);
 
                 FileLogger.LogMemory("After UI ContextIdle");
-                FileLogger.Log($"[Search] UI Render & Style Load Triggered. Total time: {InspectionCenter.Util.Util.FormatTime(searchStopwatch.Elapsed)}");
+                FileLogger.Log($"[Search] UI Render & Style Load Triggered. Total time: {Util.FormatTime(searchStopwatch.Elapsed)}");
 
                 CommandManager.InvalidateRequerySuggested();
 
                 // A full blocking collection runs only when the working set has reached the
                 // configured limit. For example, with a 4096 MB limit, 4100 MB triggers it and
                 // 4000 MB does not.
-                if (memMb >= Config.ConfigLoader.System.MaxMemorySizeMb)
+                if (memMb >= ConfigLoader.System.MaxMemorySizeMb)
                 {
                     // ★ 追加: 結果表示直後の同期的GCでメモリピーク回避
                     GC.Collect();
@@ -1079,10 +1079,10 @@ namespace KensakuKun
             _lastSearchTime = finalTime;
             if (!IsSearching && !IsPreloading)
             {
-                BaseStatusText = $"検索完了 - 対象: {_lastFileCount:N0} ブック, {_lastCellCount:N0} セル (処理: {InspectionCenter.Util.Util.FormatTime(finalTime)} / メモリ: {_lastMem:N0} MB)";
+                BaseStatusText = $"検索完了 - 対象: {_lastFileCount:N0} ブック, {_lastCellCount:N0} セル (処理: {Util.FormatTime(finalTime)} / メモリ: {_lastMem:N0} MB)";
                 // The marker is shown when the displayed result count is above the configured
                 // limit.
-                if (Filter.Results.Count > Config.ConfigLoader.System.MaxDisplayResults)
+                if (Filter.Results.Count > ConfigLoader.System.MaxDisplayResults)
                     StatusText = $"{BaseStatusText} ｜ ※表示上限到達";
                 else
                     StatusText = BaseStatusText;
@@ -1180,17 +1180,17 @@ namespace KensakuKun
                 OnExcelOpened?.Invoke(item);
             });
 
-            await Util.ExcelOpener.ExecuteOpenExcelAsync(item, linkType, this);
+            await ExcelOpener.ExecuteOpenExcelAsync(item, linkType, this);
         }
 
-        private bool _isRowHeightFixed = Config.ConfigLoader.Current.IsRowHeightFixed;
+        private bool _isRowHeightFixed = ConfigLoader.Current.IsRowHeightFixed;
         public bool IsRowHeightFixed
         {
             get => _isRowHeightFixed;
             set
             {
                 _isRowHeightFixed = value;
-                Config.ConfigLoader.Current.IsRowHeightFixed = value;
+                ConfigLoader.Current.IsRowHeightFixed = value;
                 OnPropertyChanged(nameof(IsRowHeightFixed));
             }
         }
@@ -1201,16 +1201,16 @@ namespace KensakuKun
         public void SyncConfigAndSave()
         {
             // ★ 表示上限：数値以外が入力されていても、読み込み時・保存時に最大値へ補正する
-            Config.ConfigLoader.System.MaxDisplayResults =
-                int.TryParse(Config.ConfigLoader.System.MaxDisplayResults.ToString(), out int maxDisplayResults)
+            ConfigLoader.System.MaxDisplayResults =
+                int.TryParse(ConfigLoader.System.MaxDisplayResults.ToString(), out int maxDisplayResults)
                     ? maxDisplayResults
                     : 10000;
             // The current replace fields are copied into the config before saving; since each
             // search overwrites the source, the saved source is the last searched path unless it
             // was edited since.
-            Config.ConfigLoader.Current.ReplaceSource = PathSearchString;
-            Config.ConfigLoader.Current.ReplaceDist = PathReplaceString;
-            Config.ConfigLoader.SaveConfig();
+            ConfigLoader.Current.ReplaceSource = PathSearchString;
+            ConfigLoader.Current.ReplaceDist = PathReplaceString;
+            ConfigLoader.SaveConfig();
         }
     }
 }
