@@ -622,11 +622,8 @@ namespace KensakuKun
                         }
                         else
                         {
-                            string originalValStr = trimmed.Substring(eqIndex + 1).Trim();
-                            if (originalValStr.StartsWith('[') && !trimmed.Contains(']'))
-                            {
-                                inArray = true;
-                            }
+                            // Unknown keys are kept as they are, with the lines of a multi-line array.
+                            newLines.Add(line);
                         }
                     }
                     else
