@@ -353,7 +353,8 @@ namespace KensakuKun
             return header switch
             {
                 "No" => item.No.ToString(),
-                "パス" => item.ReplacePath,
+                "パス" => item.DirectoryPath,
+                "置換後パス" => item.ReplacePath,
                 "フルパス" => item.FullPath,
                 "リンク1" => item.Hyperlink1,
                 "リンク2" => item.Hyperlink2,
