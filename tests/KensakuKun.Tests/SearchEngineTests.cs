@@ -21,5 +21,13 @@ namespace KensakuKun.Tests
             Assert.False(Matches("ABC", "abc", CharOption3.Strict));
             Assert.True(Matches("ABC", "ABC", CharOption3.Strict));
         }
+
+        [Fact]
+        public void ParseCellAddressOrdersRowsAndColumnsAsNumbers()
+        {
+            // The cell address column sorts by this key: B10 after B9, AA1 after Z1
+            Assert.True(SearchEngine.ParseCellAddress("B10").CompareTo(SearchEngine.ParseCellAddress("B9")) > 0);
+            Assert.True(SearchEngine.ParseCellAddress("AA1").CompareTo(SearchEngine.ParseCellAddress("Z1")) > 0);
+        }
     }
 }
