@@ -82,5 +82,13 @@ namespace KensakuKun.Tests
             Assert.Equal(new List<(int, int)> { (1, 1) }, SearchEngine.GetMatchRanges("x㍻y", "平成", CharOption3.Flexible));
             Assert.Equal(new List<(int, int)> { (0, 5) }, SearchEngine.GetMatchRanges("ab123", "ab*", CharOption3.ULNoCheck));
         }
+
+        [Fact]
+        public void ParseCellAddressOrdersRowsAndColumnsAsNumbers()
+        {
+            // The cell address column sorts by this key: B10 after B9, AA1 after Z1
+            Assert.True(SearchEngine.ParseCellAddress("B10").CompareTo(SearchEngine.ParseCellAddress("B9")) > 0);
+            Assert.True(SearchEngine.ParseCellAddress("AA1").CompareTo(SearchEngine.ParseCellAddress("Z1")) > 0);
+        }
     }
 }
