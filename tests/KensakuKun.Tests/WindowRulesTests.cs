@@ -24,7 +24,7 @@ namespace KensakuKun.Tests
         [Fact]
         public void ExportRangeIsOrderedAndReportsAMissingFoundCell()
         {
-            var range = new ExportRangeSettingsViewModel { ExpandTop = 2, ExpandBottom = -1, ExpandLeft = 1, ExpandRight = 3 };
+            var range = new ExportRangeSettingsViewModel { ExpandTop = 2, ExpandBottom = -1, ExpandLeft = 3, ExpandRight = 1 };
 
             Assert.Equal((-1, 2, 1, 3), range.GetActualRange());
             // 左右とも正: 見つかったセルの列が範囲外
