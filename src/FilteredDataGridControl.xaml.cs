@@ -711,7 +711,8 @@ namespace KensakuKun
             DependencyObject? src = Mouse.DirectlyOver as DependencyObject;
             while (src != null && !(src is DataGridRow) && !(src is DataGridCell))
             {
-                src = VisualTreeHelper.GetParent(src);
+                // セルの文字は Visual ではない Run のため、論理ツリーでたどる
+                src = src is Visual ? VisualTreeHelper.GetParent(src) : LogicalTreeHelper.GetParent(src);
             }
 
             if (src is DataGridRow row && row.Item is SearchResultItem item)

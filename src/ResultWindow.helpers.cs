@@ -425,9 +425,9 @@ namespace KensakuKun
 
         public static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
         {
-            // The start element itself is never tested. This helper expects visuals, while
-            // GetParentSafe also handles non-visuals.
-            DependencyObject? parent = VisualTreeHelper.GetParent(child);
+            // The start element itself is never tested. Non-visuals such as a Run step up
+            // through the logical tree, as in GetParentSafe.
+            DependencyObject? parent = child is Visual || child is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
 
             if (parent == null) return null;
             if (parent is T result) return result;

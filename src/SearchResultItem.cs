@@ -237,6 +237,11 @@ namespace KensakuKun
                 CommentRichTextParts = cParts;
                 OnPropertyChanged(nameof(CommentRichTextParts));
             }
+            // 後から読み込んだ模様と配置は自動プロパティのため、ここで通知する
+            OnPropertyChanged(nameof(CellPatternType));
+            OnPropertyChanged(nameof(CellPatternColorBrush));
+            OnPropertyChanged(nameof(CellHorizontalAlignment));
+            OnPropertyChanged(nameof(CellVerticalAlignment));
         }
 
         /// <summary>
