@@ -17,7 +17,7 @@ namespace KensakuKun
 
         /// <summary>
         /// 起動履歴。キーは GetLaunchKey の値。ブック自体を開けなかったときは素の FullPath をキーに
-        /// エラーを記録し、そのブックの全行を失敗表示にする。
+        /// エラーを記録し、そのブックの全行を失敗表示にする（リンク2 の置換後パスのブックは行のキーに記録する）。
         /// </summary>
         public static ConcurrentDictionary<string, LaunchInfo> LaunchedItemsMap { get; } = new();
 
@@ -63,7 +63,8 @@ namespace KensakuKun
 
             if (result.BookError != null)
             {
-                LaunchedItemsMap[item.FullPath] = new LaunchInfo { IsError = true };
+                // リンク2 は置換後パスのブックのため、元のブックではなくその行のキーに記録する
+                LaunchedItemsMap[linkType == ColumnNames.Link2 ? key : item.FullPath] = new LaunchInfo { IsError = true };
                 ExcelParser.LogWithFile($"[ERROR] Excelでブックを開けませんでした: {path}\n{result.BookError}", System.Windows.Media.Brushes.Red, path);
             }
             else
@@ -118,7 +119,7 @@ namespace KensakuKun
             }
 
             object? app = null, books = null, book = null, windows = null, window = null;
-            object? sheets = null, sheet = null, cell = null, area = null;
+            object? sheets = null, sheet = null, cell = null, area = null, entireRow = null, entireColumn = null;
             try
             {
                 try
@@ -159,19 +160,21 @@ namespace KensakuKun
                 {
                     sheets = (object)((dynamic)book).Worksheets;
                     sheet = ((Excel.Sheets)sheets)[sheetName];
+                    // 非表示のシートはアクティブにできないため、表示してから開く（xlSheetVisible = -1）
+                    if ((int)((dynamic)sheet).Visible != -1) ((dynamic)sheet).Visible = -1;
                     ((Excel.Worksheet)sheet).Activate();
 
                     cell = (object)((dynamic)sheet).Range[cellAddress];
                     var range = (Excel.Range)cell;
-                    if (range.MergeCells is bool merged && merged)
-                    {
-                        area = range.MergeArea;
-                        ((Excel.Range)area).Select();
-                    }
-                    else
-                    {
-                        range.Select();
-                    }
+                    if (range.MergeCells is bool merged && merged) area = range.MergeArea;
+                    var target = (Excel.Range)(area ?? cell);
+
+                    // 非表示の行・列にあるセルは、その行・列を表示してから選択する
+                    entireRow = target.EntireRow;
+                    entireColumn = target.EntireColumn;
+                    if (((Excel.Range)entireRow).Hidden is not false) ((Excel.Range)entireRow).Hidden = false;
+                    if (((Excel.Range)entireColumn).Hidden is not false) ((Excel.Range)entireColumn).Hidden = false;
+                    target.Select();
                 }
                 catch (Exception ex)
                 {
@@ -181,6 +184,8 @@ namespace KensakuKun
             }
             finally
             {
+                ExcelLauncher.Release(entireColumn);
+                ExcelLauncher.Release(entireRow);
                 ExcelLauncher.Release(area);
                 ExcelLauncher.Release(cell);
                 ExcelLauncher.Release(sheet);
