@@ -711,8 +711,8 @@ namespace KensakuKun
             DependencyObject? src = Mouse.DirectlyOver as DependencyObject;
             while (src != null && !(src is DataGridRow) && !(src is DataGridCell))
             {
-                // セルの文字は Visual ではない Run のため、論理ツリーでたどる
-                src = src is Visual ? VisualTreeHelper.GetParent(src) : LogicalTreeHelper.GetParent(src);
+                // セルの文字は Visual ではない Run のため、論理ツリーでもたどれる GetParentStep を使う
+                src = ResultWindowHelper.GetParentStep(src);
             }
 
             if (src is DataGridRow row && row.Item is SearchResultItem item)

@@ -288,19 +288,21 @@ namespace KensakuKun
             while (child != null)
             {
                 if (child is T result) return result;
-                
-                // Only use VisualTreeHelper for Visual or 3D objects
-                if (child is System.Windows.Media.Visual || child is System.Windows.Media.Media3D.Visual3D)
-                {
-                    child = VisualTreeHelper.GetParent(child);
-                }
-                else
-                {
-                    child = LogicalTreeHelper.GetParent(child);
-                }
+                child = GetParentStep(child);
             }
             // Returns null when no ancestor of type T is found, or when the start is null.
             return null;
+        }
+
+        /// <summary>
+        /// One step up: VisualTreeHelper only for Visual or 3D objects, the logical tree for
+        /// anything else, such as a Run in a cell's text.
+        /// </summary>
+        public static DependencyObject? GetParentStep(DependencyObject child)
+        {
+            return child is System.Windows.Media.Visual || child is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
         }
     }
 
@@ -427,7 +429,7 @@ namespace KensakuKun
         {
             // The start element itself is never tested. Non-visuals such as a Run step up
             // through the logical tree, as in GetParentSafe.
-            DependencyObject? parent = child is Visual || child is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+            DependencyObject? parent = ResultWindowHelper.GetParentStep(child!);
 
             if (parent == null) return null;
             if (parent is T result) return result;
