@@ -533,7 +533,10 @@ public static class ExcelParser
             else if (req.IsRowSearchMode)
             {
                 // 行検索モードの場合：同一行のセルを結合して検索
-                foreach (var rowGroup in sheet.Cells.GroupBy(c => c.Row))
+                // Shape entries ("[図形]") take part only when comments and shapes are included,
+                // as in the per-cell mode below.
+                var rowModeCells = sheet.Cells.Where(c => vm.IncludeCommentAndShape || c.Address?.EndsWith("[図形]") != true).ToList();
+                foreach (var rowGroup in rowModeCells.GroupBy(c => c.Row))
                 {
                     ProcessRowSearch(rowGroup, req, prepReq, filter1Hits);
                 }
@@ -541,7 +544,7 @@ public static class ExcelParser
                 // 同シート内ブック検索 (Filter 2) は通常のセル結合方式で実行
                 if (prepReq.SheetCellMatch.Count > 0 || prepReq.SheetCellExclude.Count > 0)
                 {
-                    foreach (var cell in sheet.Cells)
+                    foreach (var cell in rowModeCells)
                     {
                         string content = cell.Content ?? "";
                         if (string.IsNullOrWhiteSpace(content)) continue;

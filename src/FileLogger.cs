@@ -15,6 +15,7 @@ namespace KensakuKun
         private const int MaxLogSize = 5 * 1024 * 1024; // 5MB
         private const int MaxGenerations = 5;
         private static readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private static readonly Task _worker;
 
         static FileLogger()
         {
@@ -23,7 +24,7 @@ namespace KensakuKun
                 "Kensaku-kun", "logs");
             _logFile = Path.Combine(_logDir, "kensaku_kun.log");
 
-            Task.Run(ProcessQueue);
+            _worker = Task.Run(ProcessQueue);
         }
 
         public static void Log(string message)
@@ -46,6 +47,9 @@ namespace KensakuKun
             try
             {
                 _cts.Cancel();
+                // The background loop finishes the lines it is writing first, so its open file
+                // handle doesn't block the writer below.
+                try { _worker.Wait(); } catch (AggregateException) { }
                 if (!_queue.IsEmpty)
                 {
                     if (!Directory.Exists(_logDir)) Directory.CreateDirectory(_logDir);

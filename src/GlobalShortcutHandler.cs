@@ -14,7 +14,7 @@ namespace KensakuKun
             // With an IME active the real key arrives as ImeProcessed, and Alt combinations arrive
             // through SystemKey, so both are unwrapped before matching.
             Key key = e.Key == Key.ImeProcessed ? e.ImeProcessedKey : e.Key;
-            if (key == Key.None && e.SystemKey != Key.None) key = e.SystemKey;
+            if (key == Key.System) key = e.SystemKey;
 
             if (key == Key.F5 || ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && key == Key.Enter))
             {

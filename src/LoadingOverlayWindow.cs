@@ -85,11 +85,11 @@ namespace KensakuKun
                 Canvas.SetTop(rect, 10);
                 var tg = new TransformGroup();
                 var rot = new RotateTransform(i * 120, 15, 40);
-                // Scaling about (15,15) makes each square pulse around its own middle, not around
-                // the canvas centre.
+                // Scaling about (15,15) before the rotation makes each square pulse around its own
+                // middle, not around the canvas centre.
                 var scale = new ScaleTransform(1, 1, 15, 15);
-                tg.Children.Add(rot);
                 tg.Children.Add(scale);
+                tg.Children.Add(rot);
                 rect.RenderTransform = tg;
                 var dblAnim = new DoubleAnimation(0.4, 1.3, new Duration(TimeSpan.FromSeconds(0.8)))
                 {

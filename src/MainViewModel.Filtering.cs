@@ -144,8 +144,8 @@ namespace KensakuKun
         }
 
         /// <summary>
-        /// Sheet and book modes keep the first hit, by No order, of each run of the same file (and
-        /// sheet). Equal paths that are not adjacent form a new run.
+        /// Sheet and book modes keep the first hit, by scan order (OriginalNo), of each run of the
+        /// same file (and sheet). Equal paths that are not adjacent form a new run.
         /// </summary>
         private List<SearchResultItem> GetModeFilteredResults()
         {
@@ -159,9 +159,9 @@ namespace KensakuKun
             string lastFilePath = "";
             string lastSheetName = "";
 
-            // Sorted by No so the representative is the lowest-numbered hit; in the other modes No
-            // is renumbered afterwards.
-            var sorted = _vm.SafeMasterResults.OrderBy(x => x.No).ToList();
+            // Sorted by OriginalNo so the representative is the first hit in scan order; No itself
+            // is renumbered afterwards for the representatives only, so it can't order the runs.
+            var sorted = _vm.SafeMasterResults.OrderBy(x => x.OriginalNo).ToList();
 
             foreach (var item in sorted)
             {
@@ -951,6 +951,7 @@ namespace KensakuKun
                     // Treated as ticked when no background selection was saved; otherwise depends
                     // on whether the saved set compares equal to this new NoFill item.
                     noFillItem.IsChecked = colFilter.SelectedBackgroundColors.Count == 0 || colFilter.SelectedBackgroundColors.Contains(noFillItem);
+                    noFillItem.PropertyChanged += ColorFilterItem_PropertyChanged;
 
                     // 全ての「塗りつぶしなし」テキストを透明色にリンク
                     foreach (var txt in noFillTexts)

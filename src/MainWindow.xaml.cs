@@ -157,7 +157,10 @@ namespace KensakuKun
                 // onward, so this cannot move to the constructor.
                 var screen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(this).Handle);
 
-                var workingArea = screen.WorkingArea;
+                // The working area is in physical pixels; it is turned into device-independent
+                // units so it compares with Width, Height, Left and Top at any display scaling.
+                var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+                var workingArea = new System.Windows.Rect(screen.WorkingArea.Left / dpi.DpiScaleX, screen.WorkingArea.Top / dpi.DpiScaleY, screen.WorkingArea.Width / dpi.DpiScaleX, screen.WorkingArea.Height / dpi.DpiScaleY);
 
                 
 
@@ -496,7 +499,9 @@ namespace KensakuKun
 
             }
 
-            // Reset is raised even when items is empty.
+            // Reset is raised even when items is empty, after Count and the indexer are notified.
+            OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("Count"));
+            OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
             OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
 
         }

@@ -134,15 +134,15 @@ namespace KensakuKun
                 // but the key is still consumed below.
                 if (long.TryParse(cleanText, out long val))
                 {
-                    // At long.MaxValue an increment wraps to long.MinValue in unchecked code. The
-                    // MaxValue clamp does not catch that wrap.
-                    val += diff;
+                    // At either end of the long range the step is skipped, so the value stays there
+                    // instead of wrapping.
+                    if (diff > 0 ? val < long.MaxValue : val > long.MinValue) val += diff;
 
                     long maxVal = GetMaxValue(tb);
                     if (val > maxVal) val = maxVal;
                     if (!GetAllowNegative(tb) && val < 0) val = 0;
 
-                    tb.Text = GetUseCommaFormat(tb) ? val.ToString("N0") : val.ToString();
+                    tb.Text = GetUseCommaFormat(tb) ? val.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) : val.ToString();
                     // The binding may update only on LostFocus, so the source is pushed here right
                     // away.
                     tb.CaretIndex = tb.Text.Length;
@@ -235,9 +235,8 @@ namespace KensakuKun
                     
                     if (GetUseCommaFormat(tb))
                     {
-                        // N0 uses the current culture, so the group separator may not be a comma.
-                        // GotFocus strips only commas.
-                        tb.Text = val.ToString("N0");
+                        // The invariant culture always groups with a comma, which GotFocus strips.
+                        tb.Text = val.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     else
                     {

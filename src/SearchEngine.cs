@@ -153,7 +153,7 @@ namespace KensakuKun
                 else
                 {
                     int searchIdx = 0;
-                    while ((searchIdx = normCell.IndexOf(prep.Normalized, searchIdx)) != -1)
+                    while ((searchIdx = normCell.IndexOf(prep.Normalized, searchIdx, StringComparison.Ordinal)) != -1)
                     {
                         int originalStart = indexMap[searchIdx];
                         // The match end is mapped through its last character, not one past it. An

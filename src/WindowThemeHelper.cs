@@ -70,7 +70,7 @@ namespace KensakuKun
 
             // Background priority lets a pending Activated reach the other window first, so
             // switching between two managed windows does not flash the default colour.
-            Application.Current.Dispatcher.InvokeAsync(() =>
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeAsync(() =>
             {
                 // The flag is cleared before the scan, so any activation change after this point
                 // queues a fresh evaluation.

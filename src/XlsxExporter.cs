@@ -464,7 +464,7 @@ namespace KensakuKun
 
                     foreach (var item in fileGroup)
                     {
-                        if (ct.IsCancellationRequested) return;
+                        if (ct.IsCancellationRequested) { srcWorkbook?.Dispose(); outDoc?.Dispose(); fs?.Dispose(); return; }
                         if (lastSheet != item.SheetName)
                         {
                             // When the sheet changes, every row after the first row of the

@@ -29,10 +29,10 @@ namespace KensakuKun.Export
                     {
                         try
                         {
-                            var fType = focusedElement.Current.ControlType;
-                            // Window, Pane and Document are containers, not a cell, so their
-                            // rectangle would mark the wrong area.
-                            if (fType != ControlType.Window && fType != ControlType.Pane && fType != ControlType.Document)
+                            // Only a selectable element of Excel's own process is a cell; a container,
+                            // the formula bar, the name box or another window would mark the wrong area.
+                            if (focusedElement.Current.ProcessId == excelElement.Current.ProcessId
+                                && (bool)focusedElement.GetCurrentPropertyValue(AutomationElement.IsSelectionItemPatternAvailableProperty))
                             {
                                 var rect = focusedElement.Current.BoundingRectangle;
                                 // A zero-size rectangle means the element is not laid out yet;

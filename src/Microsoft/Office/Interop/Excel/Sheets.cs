@@ -3,12 +3,13 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Office.Interop.Excel
 {
     /// <summary>
-    /// Minimal local Sheets interface matched by GUID; no InterfaceType attribute is declared here,
-    /// unlike the other Excel interfaces in these files.
+    /// Minimal local Sheets interface matched by GUID; like the other Excel interfaces in these
+    /// files it is called through IDispatch.
     /// </summary>
     [global::System.Runtime.InteropServices.TypeIdentifierAttribute]
     [global::System.Runtime.InteropServices.GuidAttribute("000208D7-0000-0000-C000-000000000046")]
     [global::System.Runtime.InteropServices.ComImportAttribute]
+    [global::System.Runtime.InteropServices.InterfaceTypeAttribute(global::System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface Sheets : System.Collections.IEnumerable
     {
         /// <summary>
