@@ -21,7 +21,7 @@ namespace KensakuKun
     {
         private readonly System.Windows.Threading.DispatcherTimer _memoryUpdateTimer;
         public int VolatileHitCount = 0;
-        public FilterHandler Filter { get; } // ★ 追加
+        public FilterHandler Filter { get; }
 
         private string _statusText = "検索対象に検索対象のディレクトリまたは、ファイル一覧ファイルを指定してください";
         public string StatusText 
@@ -29,7 +29,7 @@ namespace KensakuKun
             get => _statusText; 
             set { if (_statusText != value) { _statusText = value ?? ""; OnPropertyChanged(nameof(StatusText)); } } 
         }
-        public string BaseStatusText { get; set; } = ""; // ★ 追加: メモリ表示を含まないベースの完了テキスト
+        public string BaseStatusText { get; set; } = ""; // メモリ表示を含まないベースの完了テキスト
 
         private long _currentMemoryMb = 0;
         public long CurrentMemoryMb
@@ -168,7 +168,7 @@ namespace KensakuKun
         private string _sheetExcludeFilter = "";
         public string SheetExcludeFilter { get => _sheetExcludeFilter; set { _sheetExcludeFilter = value; OnPropertyChanged(nameof(SheetExcludeFilter)); UpdateExSearchActive(); } }
 
-        // ★追加：各セクションの「厳密一致」フラグ
+        // 各セクションの「厳密一致」フラグ
         private bool _cellMatchExact = false;
         public bool CellMatchExact { get => _cellMatchExact; set { _cellMatchExact = value; OnPropertyChanged(nameof(CellMatchExact)); } }
 
@@ -384,7 +384,7 @@ namespace KensakuKun
                 IsPathAccessError = true; // 検索を抑止
                 StatusTextBrush = Brushes.Red;
                 
-                // ★ 解析や検索を中止した直後の既存ステータスメッセージを優先
+                // 解析や検索を中止した直後の既存ステータスメッセージを優先
                 if (IsPreloading || IsSearching)
                     StatusText = "解析を中止しました。検索対象のフォルダまたはファイルにアクセスできません。";
                 else
@@ -418,11 +418,11 @@ namespace KensakuKun
         {
             FileLogger.Log("=== Application Started ===");
             FileLogger.LogMemory("Startup");
-            Filter = new FilterHandler(this); // ★ 追加
+            Filter = new FilterHandler(this);
             SearchPath = string.Empty;
             SearchCommand = new RelayCommand(async _ => await ExecuteSearch(), _ => !IsCanceling);
             
-            // ★ 二重購読防止：一度解除してから再登録
+            // 二重購読防止：一度解除してから再登録
             ExcelParser.OnLogRequested -= HandleLogFromParser;
             ExcelParser.OnLogRequested += HandleLogFromParser;
             ExcelParser.OnLogWithFileRequested -= HandleLogWithFileFromParser;
@@ -436,15 +436,15 @@ namespace KensakuKun
             _memoryUpdateTimer.Tick += UpdateMemoryStatus;
             _memoryUpdateTimer.Start();
 
-            // ★ 追加: ExcelOpener からのイベントを購読して履歴件数を通知
+            // ExcelOpener からのイベントを購読して履歴件数を通知
             ExcelOpener.OnHistoryChanged += () => LaunchedCount = ExcelOpener.LaunchedItemsMap.Count;
 
-            // ★ 追加: config_default.ini の FavoritePath を反映
+            // config_default.ini の FavoritePath を反映
             SyncFavoritesFromConfig();
 
             FavoritePaths.CollectionChanged += (s, e) => OnPropertyChanged(nameof(HasFavorites));
 
-            // ★ ライセンス警告のログ出力
+            // ライセンス警告のログ出力
             if (ConfigLoader.LicenseWarnings.Count > 0)
             {
                 // Deferred to Loaded priority so the window exists and OnLogAdded has subscribers
@@ -545,7 +545,7 @@ namespace KensakuKun
             if (LastPreloadedPath == path || _pendingPreloadPath == path)
                 return Task.CompletedTask;
 
-            // ★ プリロード中なら：中止を依頼して「次の処理」に引き継ぎ
+            // プリロード中なら：中止を依頼して「次の処理」に引き継ぎ
             if (IsPreloading)
             {
                 // A blank path queues nothing, so cancelling leaves no follow-up preload. Any
@@ -595,13 +595,13 @@ namespace KensakuKun
                 // 中止されても完了しても、次の処理（検索待機中など）がブロックされないように必ず解放する
                 IsPreloading = false;
                 IsCanceling = false;
-                CancelButtonText = "検索待ち"; // ★ 明示的にステータスをクリア（検索無し時の取り残し防止）
+                CancelButtonText = "検索待ち"; // 明示的にステータスをクリア（検索無し時の取り残し防止）
                 // Read before _preloadCts is cleared; after that line there is no way to tell a
                 // cancelled run from a finished one.
                 bool wasCancelled = _preloadCts?.IsCancellationRequested ?? false;
                 _preloadCts = null;
 
-                // ★ 待機キューがあれば次の処理を起動（Dispatcherを通じてStackOverflow防止）
+                // 待機キューがあれば次の処理を起動（Dispatcherを通じてStackOverflow防止）
                 if (_pendingPreloadPath != null)
                 {
                     // Cleared before the next run so PreloadCacheAsync does not skip the pending
@@ -853,7 +853,7 @@ namespace KensakuKun
             {
                 // Resets the progress line to 0 / 0 when there is no preload to wait for. During a
                 // preload the analysis progress keeps that line instead.
-                ReportProgress(0, 0, 0); // ★ 線分（0/0 ｜ 検索ヒット: 0件）をセット
+                ReportProgress(0, 0, 0); // 線分（0/0 ｜ 検索ヒット: 0件）をセット
             }
 
             UpdateOverlay(isPreloadingActive ? "解析中..." : "検索中...");
@@ -870,7 +870,7 @@ namespace KensakuKun
 
             try
             {
-                // ★★★ 古い検索タスクの終了を待機 ★★★
+                // 古い検索タスクの終了を待機
                 if (_currentSearchTask != null)
                 {
                     // A previous search must end before _searchCts is replaced. Its exceptions
@@ -881,7 +881,7 @@ namespace KensakuKun
                 _searchCts = new CancellationTokenSource();
                 var ct = _searchCts.Token;
 
-                // ★ 解析中（プリロード中）の場合は解析完了を待機
+                // 解析中（プリロード中）の場合は解析完了を待機
                 if (IsPreloading && _preloadTask != null && !_preloadTask.IsCompleted)
                 {
                     IsSearchWaiting = true;
@@ -914,10 +914,10 @@ namespace KensakuKun
 
                 // Checked after the preload wait so a cancel pressed during the wait never starts
                 // a scan. The finally block still closes the overlay and resets the flags.
-                if (ct.IsCancellationRequested) return; // ★ 待機中にキャンセルされたら何もしない
+                if (ct.IsCancellationRequested) return; // 待機中にキャンセルされたら何もしない
 
 
-                // ★★★ 重要: 新しい検索タスクを開始し、追跡 ★★★
+                // 重要: 新しい検索タスクを開始し、追跡
                 _currentSearchTask = DoSearchInternalAsync(CloseOverlay, ct, swOverlay);
                 try
                 {
@@ -964,16 +964,16 @@ namespace KensakuKun
             
             // Reset so progress and hit counts during the scan do not use the previous search's
             // book total. The real count is set once the scan returns.
-            TotalTargetBookCount = 0; // ★ 初回結果要求の「総件数不明時のヒット件数」精度向上のため再初期化
+            TotalTargetBookCount = 0; // 初回結果要求の「総件数不明時のヒット件数」精度向上のため再初期化
 
             VolatileHitCount = 0;
             ResultWindowTitle = "検索結果　ー　検索中...";
 
 
-            // ★★★ 検索実行時に置換先を固定 ★★★
+            // 検索実行時に置換先を固定
             PathSearchString = SearchPath;
 
-            // ★ 今回の検索基準となったセル対象フィルタ記録
+            // 今回の検索基準となったセル対象フィルタ記録
             LastSearchedCellMatchFilter = CellMatchFilter;
 
             var req = new SearchRequest { 
@@ -986,7 +986,7 @@ namespace KensakuKun
                 SheetMatchLines = GetLines(SheetMatchFilter).ToList(),
                 SheetExcludeLines = GetLines(SheetExcludeFilter).ToList(),
                 
-                // ★追加：各セクションの厳密一致状態を渡す
+                // 各セクションの厳密一致状態を渡す
                 CellMatchExact = CellMatchExact,
                 CellExcludeExact = CellExcludeExact,
                 SheetCellMatchExact = SheetCellMatchExact,
@@ -1002,7 +1002,7 @@ namespace KensakuKun
             FileLogger.Log($"[Search] Request Path={SearchPath}, Parallel={ConfigLoader.System.MaxDegreeOfParallelism}, MemLimit={ConfigLoader.System.MaxMemorySizeMb}MB");
             FileLogger.LogMemory("Before ScanAllFilesOrdered");
             
-            // ★★★ 検索処理開始 ★★★
+            // 検索処理開始
             var (fileCount, cellCount, rawHits) = await KensakuKun.ExcelParser.ScanAllFilesOrdered(SearchPath, req, this, ct);
             var ScanTime = searchStopwatch.Elapsed;
             
@@ -1015,7 +1015,7 @@ namespace KensakuKun
             FileLogger.LogMemory("After ScanAllFilesOrdered");
             FileLogger.Log($"[Search] ScanAllFilesOrdered Completed in {Util.FormatTime(ScanTime)}. Targets: {fileCount} books.");
 
-            // ★★★ UI スレッドで反映 ★★★
+            // UI スレッドで反映
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 // Checked again on the UI thread because cancel can arrive between the scan ending
@@ -1029,7 +1029,7 @@ namespace KensakuKun
                 foreach (var item in rawHits) { item.No = no; item.OriginalNo = no; no++; }
                 _allMasterResults = rawHits;
                 
-                // ★★★ 初回画面カウント要因を通知 ★★★
+                // 初回画面カウント要因を通知
                 OnPropertyChanged(nameof(IsInitialScreen));
                 
                 using var proc = Process.GetCurrentProcess();
@@ -1040,18 +1040,18 @@ namespace KensakuKun
                 _lastMem = memMb;
                 BaseStatusText = $"検索完了 - 対象: {_lastFileCount:N0} ブック, {_lastCellCount:N0} セル (処理: {Util.FormatTime(searchStopwatch.Elapsed)} / メモリ: {_lastMem:N0} MB)"; 
 
-                // ★ 検索結果を反映した結果表示集合（結果要求パネル用）を初期化
+                // 検索結果を反映した結果表示集合（結果要求パネル用）を初期化
                 Filter.DisplayFilterMode = "AllCells";
                 Filter.ResetAfterSearch();
 
-                // ★★★ 結果表示時にも取得元パスを置換 ★★★
+                // 結果表示時にも取得元パスを置換
                 UpdateReplacePaths();
 
-                // ★★★ UI にレンダリングさせてからオーバーレイを閉じる ★★★
+                // UI にレンダリングさせてからオーバーレイを閉じる
                 closeOverlay(true);
                 OnSearchFinished?.Invoke();
 
-                // ★★★ 恒久対応: UI が確実に描画された後にスタイル情報を付与 ★★★
+                // UI が確実に描画された後にスタイル情報を付与
                 StyleLoadingTask = ExcelStyleLoader.LoadStylesAsync(SafeMasterResults.ToList(), req, ct);
 
                 FileLogger.LogMemory("After UI ContextIdle");
@@ -1064,7 +1064,7 @@ namespace KensakuKun
                 // 4000 MB does not.
                 if (memMb >= ConfigLoader.System.MaxMemorySizeMb)
                 {
-                    // ★ 追加: 結果表示直後の同期的GCでメモリピーク回避
+                    // 結果表示直後の同期的GCでメモリピーク回避
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                     GC.Collect();
@@ -1111,13 +1111,13 @@ namespace KensakuKun
             IsBrowsing = true;
             // Cleared before the dialog opens, so picking the same folder again still starts a
             // preload.
-            ClearLastPreloadedPath(); // ★ダイアログを開く前にクリア
+            ClearLastPreloadedPath(); // ダイアログを開く前にクリア
 
             if (dialog.ShowDialog() == true)
             {
                 // The dialog picks a placeholder file name, so its folder becomes the search path.
                 SearchPath = Path.GetDirectoryName(dialog.FileName) ?? "";
-                PreloadCacheAsync(); // ★ 即時プリロードを再開
+                PreloadCacheAsync(); // 即時プリロードを再開
             }
 
             IsBrowsing = false;
@@ -1200,7 +1200,7 @@ namespace KensakuKun
         /// <summary>ConfigLoader の値を画面の編集値で確定させてから INI へ永続化する</summary>
         public void SyncConfigAndSave()
         {
-            // ★ 表示上限：数値以外が入力されていても、読み込み時・保存時に最大値へ補正する
+            // 表示上限：数値以外が入力されていても、読み込み時・保存時に最大値へ補正する
             ConfigLoader.System.MaxDisplayResults =
                 int.TryParse(ConfigLoader.System.MaxDisplayResults.ToString(), out int maxDisplayResults)
                     ? maxDisplayResults
