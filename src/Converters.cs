@@ -232,9 +232,8 @@ namespace KensakuKun
             // Only the first two values are read, but at least three must be bound.
             if (values.Length >= 3 && values[0] is SearchResultItem item && values[1] is MainViewModel vm)
             {
-                var map = ExcelOpener.LaunchedItemsMap;
                 // An empty map skips key building for every row.
-                if (map.IsEmpty)
+                if (ExcelOpener.LaunchedItemsMap.IsEmpty)
                 {
                     if (param == "Visibility") return Visibility.Collapsed;
                     if (param == "Text") return "";

@@ -675,10 +675,10 @@ namespace KensakuKun
                 string text = kvp.Key;
                 // When a dimension has no candidates, it never rejects a text, so a column with
                 // only background colours is filtered by background alone.
-                bool match1 = hasBgFilter ? kvp.Value.Any(c => checkedBgColors.Contains(c)) : true;
-                bool match2 = hasFgFilter ? (_textToFgColors.TryGetValue(text, out var fgColors) && fgColors.Any(c => checkedFgColors.Contains(c))) : true;
+                bool bgMatch = hasBgFilter ? kvp.Value.Any(c => checkedBgColors.Contains(c)) : true;
+                bool fgMatch = hasFgFilter ? (_textToFgColors.TryGetValue(text, out var fgColors) && fgColors.Any(c => checkedFgColors.Contains(c))) : true;
 
-                if (match1 && match2)
+                if (bgMatch && fgMatch)
                     textsToKeep.Add(text);
             }
 
@@ -689,9 +689,9 @@ namespace KensakuKun
                 if (!_textToBgColors.ContainsKey(kvp.Key))
                 {
                     string text = kvp.Key;
-                    bool match2 = hasFgFilter ? kvp.Value.Any(c => checkedFgColors.Contains(c)) : true;
-                    bool match1 = !hasBgFilter;
-                    if (match1 && match2)
+                    bool fgMatch = hasFgFilter ? kvp.Value.Any(c => checkedFgColors.Contains(c)) : true;
+                    bool bgMatch = !hasBgFilter;
+                    if (bgMatch && fgMatch)
                     {
                         textsToKeep.Add(text);
                     }
@@ -852,11 +852,10 @@ namespace KensakuKun
                     {
                         // Rich-text cells add one foreground entry per run, so a cell with red and
                         // blue parts is listed under both colours.
-                        var actualFgItem = targetColorItem;
                         if (!_textToFgColors.ContainsKey(textVal)) _textToFgColors[textVal] = new HashSet<ColorFilterItem>();
-                        _textToFgColors[textVal].Add(actualFgItem);
-                        if (!_fgColorToTexts.ContainsKey(actualFgItem)) _fgColorToTexts[actualFgItem] = new HashSet<string>();
-                        _fgColorToTexts[actualFgItem].Add(textVal);
+                        _textToFgColors[textVal].Add(targetColorItem);
+                        if (!_fgColorToTexts.ContainsKey(targetColorItem)) _fgColorToTexts[targetColorItem] = new HashSet<string>();
+                        _fgColorToTexts[targetColorItem].Add(textVal);
                     }
                 }
 

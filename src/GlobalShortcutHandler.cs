@@ -9,7 +9,7 @@ namespace KensakuKun
         public static bool HandlePreviewKeyDown(KeyEventArgs e, MainViewModel? vm)
         {
             // Falls back to the main window's view model when none is passed in.
-            var vmInstance = vm ?? ((Application.Current.MainWindow as Window)?.DataContext as MainViewModel);
+            var vmInstance = vm ?? (Application.Current.MainWindow?.DataContext as MainViewModel);
 
             // With an IME active the real key arrives as ImeProcessed, and Alt combinations arrive
             // through SystemKey, so both are unwrapped before matching.

@@ -307,7 +307,7 @@ namespace KensakuKun
                 MaterialDesignThemes.Wpf.DrawerHost.CloseDrawerCommand.Execute(null, this);
             }
 
-            var window = new System.Windows.Window
+            _logWindow = new System.Windows.Window
             {
                 Title = "実行ログ - けんさくくん",
                 Width = 600,
@@ -317,7 +317,6 @@ namespace KensakuKun
                 Content = this,
                 DataContext = dataContext
             };
-            _logWindow = window;
 
             // このビュー内の UI レイアウトを切り離し時の見栄えに調整
             ((Grid)Content).ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);

@@ -764,7 +764,7 @@ namespace KensakuKun
                 return;
             }
 
-            // 1. ステータスの判定
+            // ステータスの判定
             string path = _searchPath?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) ?? "";
             bool isEmpty = string.IsNullOrWhiteSpace(path);
             bool isValid = !isEmpty && (Directory.Exists(path) || File.Exists(path));
@@ -1148,7 +1148,6 @@ namespace KensakuKun
             get => _launchedCount;
             set
             {
-                _launchedCount = 0;
                 _launchedCount = value;
                 OnPropertyChanged(nameof(LaunchedCount));
             }

@@ -148,8 +148,7 @@ namespace KensakuKun
                     tb.CaretIndex = tb.Text.Length;
                     
                     // Bindingを更新するためのトリガー
-                    var be = tb.GetBindingExpression(TextBox.TextProperty);
-                    be?.UpdateSource();
+                    tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                 }
 
                 e.Handled = true;
@@ -244,8 +243,7 @@ namespace KensakuKun
                     }
                     
                     // Bindingを更新するためのトリガー
-                    var be = tb.GetBindingExpression(TextBox.TextProperty);
-                    be?.UpdateSource();
+                    tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                 }
             }
         }

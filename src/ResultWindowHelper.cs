@@ -25,7 +25,7 @@ namespace KensakuKun
 
         public static object GetHighlightedTextParts(DependencyObject obj)
         {
-            return (object)obj.GetValue(HighlightedTextPartsProperty);
+            return obj.GetValue(HighlightedTextPartsProperty);
         }
 
         public static void SetHighlightedTextParts(DependencyObject obj, object value)
@@ -57,7 +57,7 @@ namespace KensakuKun
 
                 // The view model is read from the main window, not from this block's DataContext.
                 // If it is missing, nothing is highlighted and defaults are passed on.
-                var mainVm = (Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel;
+                var mainVm = Application.Current.MainWindow?.DataContext as MainViewModel;
                 var rowData = textBlock.DataContext as SearchResultItem;
                 bool isComment = GetIsCommentTextBlock(textBlock);
 

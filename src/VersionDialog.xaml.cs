@@ -71,11 +71,11 @@ namespace KensakuKun
         private void SetupDynamicUI(bool isStartup)
         {
             // 起動時は eula.txt、それ以外は about.txt を埋め込みリソースから読み込む
-            string[] sanitizationLicenseInfoIssue = isStartup ? new[] { "eula.txt" } : new[] { "about.txt" };
+            string[] resourceFileNames = isStartup ? new[] { "eula.txt" } : new[] { "about.txt" };
             // Shown as-is when the resource is missing or reading throws, because the catch below
             // swallows every failure.
-            string aboutText = "ファイルが見つかりません: " + sanitizationLicenseInfoIssue[0];
-            foreach (var fileName in sanitizationLicenseInfoIssue)
+            string aboutText = "ファイルが見つかりません: " + resourceFileNames[0];
+            foreach (var fileName in resourceFileNames)
             {
                 try
                 {
@@ -95,7 +95,7 @@ namespace KensakuKun
                 catch { /* 無視してフォールバック */ }
             }
 
-            var textBlock = new System.Windows.Controls.TextBox
+            var textBox = new System.Windows.Controls.TextBox
             {
                 Text = aboutText,
                 IsReadOnly = true,
@@ -106,7 +106,7 @@ namespace KensakuKun
                 Margin = new Thickness(0, 0, 0, 10),
                 FontSize = 13
             };
-            DynamicContentPanel.Children.Add(textBlock);
+            DynamicContentPanel.Children.Add(textBox);
 
             // An expired trial pins the checkbox on and writes true back to the config, so the
             // stored setting always matches the locked UI.

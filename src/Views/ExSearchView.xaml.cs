@@ -21,7 +21,7 @@ namespace KensakuKun.Views
             // フォーカスロック実装の code behind 内でのオブジェクト記憶は不要。
         }
 
-        /// <summary>LostFocus 時に空行を自動除去する（FR 3.9.3）。</summary>
+        /// <summary>LostFocus 時に空行を自動除去する。</summary>
         private void TextBox_RemoveEmptyLines_LostFocus(object sender, RoutedEventArgs e)
         {
             if (sender is TextBox textBox && !string.IsNullOrEmpty(textBox.Text))
