@@ -199,8 +199,7 @@ namespace KensakuKun
                         stylesMap[styleInfo] = styleId;
                     }
 
-                    var cellXml = GenerateCellXml(item, header, isSelected, styleId, valStr);
-                    tableSb.AppendLine(cellXml);
+                    tableSb.AppendLine(GenerateCellXml(item, header, isSelected, styleId, valStr));
                 }
                 tableSb.AppendLine("</Row>");
                 tsvSb.AppendLine(string.Join("\t", currentRowTsv));
@@ -287,9 +286,8 @@ namespace KensakuKun
             }
 
             // Escape content
-            var escapedVal = System.Security.SecurityElement.Escape(val) ?? "";
             var dataType = "String";
-            var outputVal = escapedVal;
+            var outputVal = System.Security.SecurityElement.Escape(val) ?? "";
 
             // The No column is written as a Number so it pastes as a numeric value; its string is
             // the item's number formatted by ToString.

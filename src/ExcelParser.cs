@@ -238,7 +238,7 @@ public static class ExcelParser
                 int maxDegree = ConfigLoader.System.MaxDegreeOfParallelism > 0 ? ConfigLoader.System.MaxDegreeOfParallelism : Environment.ProcessorCount;
                 // Cancelling through ParallelOptions makes Parallel.For throw
                 // OperationCanceledException. Cancellation seen only after the loop ends is
-                // handled at line 378.
+                // handled after the loop.
                 Parallel.For(0, targetFiles.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegree, CancellationToken = ct }, (i, loopState) =>
                 {
                     string path = targetFiles[i];
@@ -373,7 +373,7 @@ public static class ExcelParser
                     {
                         // This runs in finally, so every file adds to the hit and processed counts
                         // exactly once, even when parsing throws or the file is skipped. Otherwise
-                        // the last-item check at line 338 would never fire.
+                        // the last-item check below would never fire.
                         int currentHits = System.Threading.Interlocked.Add(ref vm.VolatileHitCount, fileHitCount);
                         int currentProcessed = System.Threading.Interlocked.Increment(ref processedCount);
                         
@@ -507,8 +507,7 @@ public static class ExcelParser
             {
                 // Oversized sheets keep only their combined text, so the sheet-level checks run on
                 // that text. The real cells are then found by reopening the file.
-                var sb = sheet.FullText.ToString();
-                var normSheetText = SearchEngine.GetNormalized(sb, req.Option3);
+                var normSheetText = SearchEngine.GetNormalized(sheet.FullText.ToString(), req.Option3);
                 
                 // Filter 2 ヒット確認
                 foreach (var word in prepReq.SheetCellMatch)
@@ -657,9 +656,9 @@ public static class ExcelParser
 
             // This passes when there are no same-sheet words, or when at least one of them was
             // seen anywhere on the sheet.
-            bool isFilter1Cleared2 = (prepReq.SheetCellMatch.Count == 0) || prepReq.SheetCellMatch.Any(p => filter2FoundWords.Contains(p.Original));
+            bool isSheetCellMatchCleared = (prepReq.SheetCellMatch.Count == 0) || prepReq.SheetCellMatch.Any(p => filter2FoundWords.Contains(p.Original));
 
-            if (!isSheetExcluded2 && isFilter1Cleared2)
+            if (!isSheetExcluded2 && isSheetCellMatchCleared)
             {
                 if (filter1Hits.Count > 0)
                 {

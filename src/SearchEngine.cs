@@ -255,7 +255,7 @@ namespace KensakuKun
         {
             // Blank lines are dropped, so an empty list means no filter of that kind. Every
             // pattern uses the shared Option3 together with its own Exact flag.
-            var prepReq = new PreparedSearchRequest
+            return new PreparedSearchRequest
             {
                 CellMatch = req.CellMatchLines.Where(w => !string.IsNullOrWhiteSpace(w))
                                               .Select(w => PreparePattern(w, req.Option3, req.CellMatchExact)).ToList(),
@@ -274,7 +274,6 @@ namespace KensakuKun
                 BookExclude = req.BookExcludeLines.Where(w => !string.IsNullOrWhiteSpace(w))
                                                   .Select(w => PreparePattern(w, req.Option3, req.BookExcludeExact)).ToList()
             };
-            return prepReq;
         }
         public static bool IsMatchPrepared(string normCell, PreparedPattern p, bool isFullTextSearch = false)
         {

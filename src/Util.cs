@@ -381,8 +381,7 @@ namespace KensakuKun
                     else
                     {
                         // テキストファイルとして読み取りを試みる
-                        string? basePath_dir = Path.GetDirectoryName(root);
-                        string basePath = basePath_dir ?? "";
+                        string basePath = Path.GetDirectoryName(root) ?? "";
                         // Registering the provider is required before shift_jis is available on
                         // .NET; calling it repeatedly does no harm.
                         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);

@@ -232,9 +232,9 @@ namespace KensakuKun
                 int currentRow = ws.LastRowUsed()?.RowNumber() + 1 ?? 2;
                 int startDetailCol = 15;
                 bool isFixed = vm.IsRowHeightFixed;
-                bool isTungsten = expLeft != 0 || expRight != 0;
+                bool isHorizontalExpandEnabled = expLeft != 0 || expRight != 0;
                 bool isAroundEnabled = expTop != 0 || expBottom != 0;
-                bool isExpandEnabled = isTungsten || isAroundEnabled;
+                bool isExpandEnabled = isHorizontalExpandEnabled || isAroundEnabled;
                 // One output column per horizontal offset. Example: expLeft -2 and expRight 1 give
                 // 4 columns. With only vertical expansion both are 0, so a single column is used.
                 int aroundCount = (isExpandEnabled) ? (expRight - expLeft + 1) : 0;
@@ -309,7 +309,7 @@ namespace KensakuKun
                     string filePath = fileGroup.Key;
 
                     XLWorkbook? srcWorkbook = null;
-                    SpreadsheetDocument? outDoc = null;
+                    SpreadsheetDocument? srcDoc = null;
                     FileStream? fs = null;
 
                     List<DocumentFormat.OpenXml.Spreadsheet.Fill>? stylesheetFills = null;
@@ -336,8 +336,8 @@ namespace KensakuKun
                                 // Fills, cell formats and sheet-name-to-part links are collected
                                 // once per file for style lookup. Any failure leaves them null,
                                 // and the cell contents are then copied without those styles.
-                                outDoc = SpreadsheetDocument.Open(fs, false);
-                                var workbookPart = outDoc?.WorkbookPart;
+                                srcDoc = SpreadsheetDocument.Open(fs, false);
+                                var workbookPart = srcDoc?.WorkbookPart;
                                 if (workbookPart != null)
                                 {
                                     var stylesheet = workbookPart.WorkbookStylesPart?.Stylesheet;
@@ -386,7 +386,7 @@ namespace KensakuKun
                                     int evalRow = itemRow + vOffset;
                                     // With only vertical expansion, just the hit column of each
                                     // row in the range is needed.
-                                    if (!isTungsten)
+                                    if (!isHorizontalExpandEnabled)
                                     {
                                         if (evalRow >= 1)
                                             neededAbsoluteCellsDict[item.SheetName].Add($"{XLHelper.GetColumnLetterFromNumber(itemCol)}{evalRow}");
@@ -464,7 +464,7 @@ namespace KensakuKun
 
                     foreach (var item in fileGroup)
                     {
-                        if (ct.IsCancellationRequested) { srcWorkbook?.Dispose(); outDoc?.Dispose(); fs?.Dispose(); return; }
+                        if (ct.IsCancellationRequested) { srcWorkbook?.Dispose(); srcDoc?.Dispose(); fs?.Dispose(); return; }
                         if (lastSheet != item.SheetName)
                         {
                             // When the sheet changes, every row after the first row of the
@@ -476,12 +476,12 @@ namespace KensakuKun
                             }
                             lastSheet = item.SheetName;
                             sheetStartRow = currentRow;
-                            srcSharedStringTable = outDoc?.WorkbookPart?.SharedStringTablePart?.SharedStringTable;
+                            srcSharedStringTable = srcDoc?.WorkbookPart?.SharedStringTablePart?.SharedStringTable;
                             sourceCellMap = new Dictionary<string, DocumentFormat.OpenXml.Spreadsheet.Cell>();
 
                             // The source cell map is rebuilt for each sheet from the needed cells
                             // only. Without a shared string table it stays empty.
-                            if (srcSharedStringTable != null && outDoc != null
+                            if (srcSharedStringTable != null && srcDoc != null
                                 && neededAbsoluteCellsDict.TryGetValue(item.SheetName, out var neededCells) && neededCells.Count > 0)
                             {
                                 try
@@ -643,9 +643,9 @@ namespace KensakuKun
 
                             if (isHitRow)
                             {
-                                int appliedSrcIdx = ApplyCellValueAndStyle(ws.Cell(currentRow, 14), item, true, true, isExpanded: isExpandEnabled);
+                                int appliedTextLength = ApplyCellValueAndStyle(ws.Cell(currentRow, 14), item, true, true, isExpanded: isExpandEnabled);
                                 if (!fallbackWidthColumns.ContainsKey(14)) fallbackWidthColumns[14] = new List<int>();
-                                fallbackWidthColumns[14].Add(appliedSrcIdx);
+                                fallbackWidthColumns[14].Add(appliedTextLength);
 
                                 if (outerWsView != null && itemCol > 0 && !isShape && !isComment)
                                 {
@@ -716,7 +716,7 @@ namespace KensakuKun
                                             exportStyleMap = sm;
 
                                         ExcelStyleLoader.PopulateSearchResultItemStyle(
-                                            exportItem, srcWorkbook, outerWsView, outDoc, stylesheetCellFormats,
+                                            exportItem, srcWorkbook, outerWsView, srcDoc, stylesheetCellFormats,
                                             stylesheetFills, exportStyleMap, srcSharedStringTable,
                                             sourceCellMap, "Transparent", true);
 
@@ -768,11 +768,11 @@ namespace KensakuKun
                                         };
                                     }
 
-                                    int appliedSrcIdx = ApplyCellValueAndStyle(ws.Cell(currentRow, targetCol), exportItem, isCenterHit, false, isExpanded: isExpandEnabled);
+                                    int appliedTextLength = ApplyCellValueAndStyle(ws.Cell(currentRow, targetCol), exportItem, isCenterHit, false, isExpanded: isExpandEnabled);
 
                                     if (!fallbackWidthColumns.ContainsKey(targetCol))
                                         fallbackWidthColumns[targetCol] = new List<int>();
-                                    fallbackWidthColumns[targetCol].Add(appliedSrcIdx);
+                                    fallbackWidthColumns[targetCol].Add(appliedTextLength);
 
                                     if (outerWsView != null && evalCol > 0 && !isShape && !isComment)
                                     {
@@ -800,7 +800,7 @@ namespace KensakuKun
                     }
 
                     if (srcWorkbook != null) srcWorkbook.Dispose();
-                    if (outDoc != null) outDoc.Dispose();
+                    if (srcDoc != null) srcDoc.Dispose();
                     if (fs != null) fs.Dispose();
 
                     if (sheetStartRow != -1 && currentRow - 1 >= sheetStartRow + 1)
@@ -862,9 +862,9 @@ namespace KensakuKun
                 // Borders cover the key and value columns 1–14 before any column is deleted.
                 if (currentRow > 2)
                 {
-                    var blueRange = ws.Range(2, 1, currentRow - 1, 14);
-                    blueRange.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                    blueRange.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
+                    var dataRange = ws.Range(2, 1, currentRow - 1, 14);
+                    dataRange.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+                    dataRange.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
                 }
 
                 // This order must match the 13 fields that batchItemsList writes per row. Deleting
@@ -938,8 +938,7 @@ namespace KensakuKun
                         if (fallbackWidthColumns.ContainsKey(exactColIdx) && fallbackWidthColumns[exactColIdx].Count > 0)
                             calcW = fallbackWidthColumns[exactColIdx].Max() * 1.2;
 
-                        double boundedW = Math.Clamp(calcW, 10, 40);
-                        ws.Column(mappedDesiredCol).Width = boundedW;
+                        ws.Column(mappedDesiredCol).Width = Math.Clamp(calcW, 10, 40);
                     }
 
                     // The value column never ends up narrower than 8.
@@ -1162,7 +1161,7 @@ namespace KensakuKun
             else if (item.HasComment && !string.IsNullOrEmpty(item.CommentText))
             {
                 string cText = item.CommentText.Length > 32700 ? item.CommentText.Substring(0, 32700) : item.CommentText;
-                var commentRichTextRunOutput = outCell.GetComment().AddText(cText);
+                outCell.GetComment().AddText(cText);
             }
 
             // A transparent background leaves the template fill as it is.
