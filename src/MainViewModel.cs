@@ -439,7 +439,7 @@ namespace KensakuKun
             // ExcelOpener からのイベントを購読して履歴件数を通知
             ExcelOpener.OnHistoryChanged += () => LaunchedCount = ExcelOpener.LaunchedItemsMap.Count;
 
-            // config_default.ini の FavoritePath を反映
+            // favorite.ini のお気に入りパスを反映
             SyncFavoritesFromConfig();
 
             FavoritePaths.CollectionChanged += (s, e) => OnPropertyChanged(nameof(HasFavorites));
